@@ -36,7 +36,6 @@ namespace AnalogDevices.Csa.Hardware.Enumerations
     public enum HardwareState
     {
         Unknown,
-        Ready,
     }
 }
 

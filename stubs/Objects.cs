@@ -132,10 +132,7 @@ namespace AnalogDevices.Csa.Exceptions
         public Exception(TArgs args, string message)
             : base(message)
         {
-            Args = args;
         }
-
-        public TArgs Args { get; }
     }
 
     public class AssertExceptionArgs<T>

@@ -9,6 +9,7 @@ using AnalogDevices.Csa.Evaluation.Devices.Interfaces;
 using AnalogDevices.Csa.Evaluation.Devices.Parameters;
 using AnalogDevices.Csa.Evaluation.Devices.ViewModels;
 using AnalogDevices.Csa.Evaluation.Wizard;
+using AnalogDevices.Csa.Evaluation.Wizard.ViewModels;
 using AnalogDevices.Csa.Validation;
 using AnalogDevices.Csa.Validation.ViewModels;
 
@@ -119,17 +120,17 @@ namespace AnalogDevices.Csa.Evaluation.Wizard
 {
     public interface IWizardController
     {
-        void Initialize(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardViewModel wizard);
+        void Initialize(WizardViewModel wizard);
 
-        void Dispose(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardViewModel wizard);
+        void Dispose(WizardViewModel wizard);
 
-        bool ExecuteWizardAction(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardViewModel wizard);
+        bool ExecuteWizardAction(WizardViewModel wizard);
 
-        void ParameterDataChanged(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardStepParameterViewModel parameter);
+        void ParameterDataChanged(WizardStepParameterViewModel parameter);
 
-        object StepControl(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardStepViewModel step);
+        object StepControl(WizardStepViewModel step);
 
-        bool ValidateStep(AnalogDevices.Csa.Evaluation.Wizard.ViewModels.WizardStepViewModel step);
+        bool ValidateStep(WizardStepViewModel step);
     }
 }
 

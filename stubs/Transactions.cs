@@ -6,6 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.ExceptionServices;
 using AnalogDevices.Csa.Evaluation.Chips;
+using AnalogDevices.Csa.Evaluation.Devices.Parameters;
 using AnalogDevices.Csa.Evaluation.Devices.Sequences;
 using AnalogDevices.Csa.Evaluation.MemoryMap;
 using AnalogDevices.Csa.Objects;
@@ -113,10 +114,8 @@ namespace AnalogDevices.Csa.Transactions
 
         protected override void DoInvoke()
         {
-            var mask = ((BigInteger.One << BitfieldToWrite.Width) - 1) << BitfieldToWrite.Offset;
-            var register = BitfieldToWrite.Register;
-            register.Data = (register.Data & ~mask) | ((Data << BitfieldToWrite.Offset) & mask);
-            Write(register.Address, register.Data);
+            ((IDeviceParameter)BitfieldToWrite).Data = Data;
+            Write(BitfieldToWrite.Register.Address, BitfieldToWrite.Register.Data);
         }
     }
 
@@ -128,7 +127,7 @@ namespace AnalogDevices.Csa.Transactions
         {
             var bitField = Map.BitFields.First(b => b.Name == BitfieldName);
             bitField.Register.Data = Read(bitField.Register.Address);
-            Result = (bitField.Register.Data >> bitField.Offset) & ((BigInteger.One << bitField.Width) - 1);
+            Result = DataConversion.To<BigInteger>(((IDeviceParameter)bitField).Data);
         }
     }
 

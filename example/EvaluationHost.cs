@@ -195,11 +195,11 @@ namespace Example
         private string Run(string name)
         {
             var devices = new List<(string Prefix, IDevice Device)> { ("board", Board), ("chip", Chip), ("fpga", Fpga) };
-            var dot = name.IndexOf('.');
-            if (dot > 0 && devices.Any(d => d.Prefix == name.Substring(0, dot)))
+            var picked = devices.Where(d => name.StartsWith(d.Prefix + ".", StringComparison.Ordinal)).ToList();
+            if (picked.Any())
             {
-                devices = devices.Where(d => d.Prefix == name.Substring(0, dot)).ToList();
-                name = name.Substring(dot + 1);
+                devices = picked;
+                name = name.Substring(name.IndexOf('.') + 1);
             }
 
             DeviceSequenceTransaction sequence = null;

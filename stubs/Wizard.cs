@@ -198,15 +198,14 @@ namespace AnalogDevices.Csa.Evaluation.Wizard.ViewModels
             var definition = XDocument.Load(definitionPath).Root;
             var controllerType = device.GetType().Assembly.GetType((string)definition.Attribute("Controller"), true);
             var controller = (IWizardController)Activator.CreateInstance(controllerType, true);
-            var parameters = device.Parameters.Concat(AnalysisSettings());
-            var source = new ParameterCollection(parameters);
+            var source = new ParameterCollection(device.Parameters.Concat(AnalysisSettings()));
             var steps = definition.Elements("Step").Select(step => new WizardStepViewModel(
                 (string)step.Attribute("Name"),
                 step.Elements("Parameter")
-                    .Select(p => (string)p.Attribute("Id"))
-                    .Where(id => source[id] != null)
-                    .Select(id => new WizardStepParameterViewModel(id, (DeviceParameterViewModel)Activator.CreateInstance(
-                        typeof(DeviceParameterViewModel<>).MakeGenericType(source[id].DataType), source[id])))));
+                    .Select(p => (Id: (string)p.Attribute("Id"), Parameter: source[(string)p.Attribute("Id")]))
+                    .Where(p => p.Parameter != null)
+                    .Select(p => new WizardStepParameterViewModel(p.Id, (DeviceParameterViewModel)Activator.CreateInstance(
+                        typeof(DeviceParameterViewModel<>).MakeGenericType(p.Parameter.DataType), p.Parameter)))));
             var wizard = new WizardViewModel(device, controller, steps);
             foreach (var parameter in wizard.Steps.SelectMany(s => s.Parameters))
             {

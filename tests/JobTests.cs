@@ -90,6 +90,10 @@ namespace Tests
             Assert.Equal("750000000", Value(host, "Fout"));
             Assert.Equal("False", Value(host, "FullBandwidthMode"));
             Assert.Equal("True", Value(host, "ChipOpModeDDCPd"));
+            Run(host, "set:DDC0_C2R_EN=True");
+            Assert.Equal("True", Value(host, "CHIP_I_ONLY"));
+            Run(host, "set:CHIP_DP_APP_MODE=0");
+            Assert.Equal("False", Value(host, "CHIP_I_ONLY"));
         }
 
         [Fact]
@@ -169,6 +173,7 @@ namespace Tests
             var output = Run(host, "write:0x570=5", "run:AD9213ChipResetJESDPll", "read:0x570");
 
             Assert.EndsWith("read 0x0570 = 0x01", output);
+            Assert.Equal("AD9213ChipResetJESDPll: failed: Can't cast Context to AD9213 Chip.", host.Execute("run:fpga.AD9213ChipResetJESDPll"));
         }
 
         [Fact]

@@ -26,6 +26,8 @@ namespace Tests
             Assert.Equal("750000000", Value(host, "ddc_0_nco_freq"));
             Run(host, "set:DDC0_PHASE_INC5=0xC0");
             Assert.Equal("-750000000", Value(host, "ddc_0_nco_freq"));
+            Run(host, "set:DDC0_PHASE_INC5=0x80");
+            Assert.Equal("-1500000000", Value(host, "ddc_0_nco_freq"));
         }
 
         [Fact]
@@ -180,6 +182,9 @@ namespace Tests
             Assert.DoesNotContain("jesd_m_cfg", output);
             Assert.Equal("True", Value(host, "fpga.c2c_en"));
             Assert.Equal(1u, host.Hardware.FpgaMap[0x60]);
+            var onTheAD9213Board = EvaluationHost.Build(chipName: "AD9217").Execute("wizard:Initialization");
+            Assert.Contains("Fout = 6000000000", onTheAD9213Board);
+            Assert.Contains("RefClock = 375000000", onTheAD9213Board);
         }
 
         [Fact]

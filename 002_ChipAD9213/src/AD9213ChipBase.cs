@@ -172,8 +172,8 @@ namespace Chip.AD9213
 
             var chipIOnly = Parameters["CHIP_I_ONLY"] as IDeviceParameter<bool>;
             // I-only is true only when the app mode is nonzero and C2R is enabled. Full bandwidth
-            // mode always clears it.
-            InternalParameterBindings.CreateBinding(chipIOnly, c2rEnable, new ActionConverter((source, target) =>
+            // mode always clears it, so a change of either one recomputes it.
+            InternalParameterBindings.CreateBinding(chipIOnly, new IDeviceParameter[] { c2rEnable, chipAppMode }, new ActionConverter((source, target) =>
             {
                 bool value = (chipAppMode.Data > 0) && c2rEnable.Data;
                 chipIOnly.Data = value;
@@ -256,10 +256,10 @@ namespace Chip.AD9213
                 UInt64 value = ((UInt64)((byte)ftwRegs[i].Data)) << (i * 8);
                 sum += value;
             }
-            // Above 2^47 the word counts as negative, so bits 48 to 63 are set to carry the sign
+            // From 2^47 up the word counts as negative, so bits 48 to 63 are set to carry the sign
             // into the long. For example, six bytes of 0xFF give 2^48 - 1, which becomes
             // 0xFFFFFFFFFFFFFFFF, or -1.
-            if (sum > 1UL << 47)
+            if (sum >= 1UL << 47)
             {
                 // FTW is signed number, sign bit will position on 48th bit.
                 sum = sum ^ 0xFFFF000000000000;

@@ -185,6 +185,7 @@ namespace Chip.AD9213
                     jtxLparameter,
                     jtxFparameter,
                     jtxNprimeParameter,
+                    jtxNParameter,
                     laneLineRateParameter,
                     refClockParameter,
                     chipIOnlyParameter,
@@ -287,13 +288,16 @@ namespace Chip.AD9213
 
             subSystem = chip.FirstParentOfType<EvalSubsystem>();
 
-            // The AD9213-6GEBZ board presets a 6 GHz clock input and an L code of 7. L is stored
-            // minus one, so this means 8 lanes.
+            // The AD9213-6GEBZ board presets a 6 GHz clock input and, for the AD9213, an L code of
+            // 7. L is stored minus one, so this means 8 lanes.
             var eval = subSystem.Children.OfType<BoardBase>().FirstOrDefault(n => n.Name == "AD9213-6GEBZ");
             if (eval != null)
             {
                 clockInParameter.ParameterValue = 6000000000;
-                jtxLparameter.ParameterValue = 7;
+                if (chipName == "AD9213")
+                {
+                    jtxLparameter.ParameterValue = 7;
+                }
             }
 
             // Recalculates all derived values after the board presets, using the guarded path.

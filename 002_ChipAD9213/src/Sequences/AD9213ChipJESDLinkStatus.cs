@@ -196,7 +196,7 @@ namespace Chip.AD9213.Sequences
                 this.chip.writeRegister(0x570, 0x1);
             }
             else
-                throw new ArgumentNullException("Can't cast Context to AD9213 Chip.");
+                throw new InvalidCastException("Can't cast Context to AD9213 Chip.");
            
         }
     }

@@ -131,7 +131,7 @@ namespace Chip.AD9213.Sequences
                 setupFusedChip(chipName);
             }
             else
-                throw new ArgumentNullException("Can't cast Context to AD9213 Chip.");                   
+                throw new InvalidCastException("Can't cast Context to AD9213 Chip.");                   
         }
         /// <summary>
         /// setup de chip for AD9213 or AD9219, this is the entry point to setup the chip
@@ -348,10 +348,9 @@ namespace Chip.AD9213.Sequences
         {
             for (int i = 0; i < 9; i += 1)
             {
-                // The step adds to the running address, so the offsets pile up: with base 0x0700
-                // the banks land at 0x0700, 0x0800, 0x0A00, 0x0D00 and so on, not at even steps.
-                memapaddr = memapaddr + 0x100 * (uint)i;
-                setBitField(memapaddr, regaddr, offset, width, data);
+                // Bank i lies 0x100 * i from the base: with base 0x0700 the banks are 0x0700,
+                // 0x0800, 0x0900 and so on up to 0x0F00.
+                setBitField(memapaddr + 0x100 * (uint)i, regaddr, offset, width, data);
             }
         }
 

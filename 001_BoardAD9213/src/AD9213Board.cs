@@ -39,12 +39,16 @@ namespace Board.AD9213
             // Only the first controller among the parent's children is watched; with no controller
             // nothing is subscribed.
             var controller = Parent.Children.OfType<ControllerBoardBase>().FirstOrDefault();
-            // Each connection change adds another subscription, so the handler can run several
-            // times per collection change.
+            // The handler is taken off before it is added, so it runs once per collection change
+            // however often the connection changes, and stays off while the board is disconnected.
             if (controller != null)
             {
                 // Listen for changes to the controller list and fixup the chip
-                controller.CollectionChanged += OnControllerCollectionChanged;
+                controller.CollectionChanged -= OnControllerCollectionChanged;
+                if (connected != null)
+                {
+                    controller.CollectionChanged += OnControllerCollectionChanged;
+                }
             }
 
             // Always do this last

@@ -60,10 +60,16 @@ namespace Board.AD9213.Sequences
                     if (sequence != null)
                     {
                         // Bindings are off while the companion resets so the main chip does not
-                        // react to its changes; an exception here leaves them disabled.
+                        // react to its changes; they come back on even when the reset throws.
                         chip.DisableBindings();
-                        TransactionManager.ExecuteTransaction(sequence);
-                        chip.EnableBindings();
+                        try
+                        {
+                            TransactionManager.ExecuteTransaction(sequence);
+                        }
+                        finally
+                        {
+                            chip.EnableBindings();
+                        }
                     }
                 }
             }

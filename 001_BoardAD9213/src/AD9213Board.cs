@@ -73,7 +73,7 @@ namespace Board.AD9213
             if (controller != null)
             {
                 // Only the first bindable chip on this board is rebound.
-                var chip = (IBindableChip)Children.OfType<IBindableChip>().FirstOrDefault();
+                var chip = Children.OfType<IBindableChip>().FirstOrDefault();
                 // The chip itself is excluded so it is never bound to itself.
                 var newChip = controller.ChildDevices.OfType<ChipBase>().FirstOrDefault(c => !ReferenceEquals(c, chip));
 

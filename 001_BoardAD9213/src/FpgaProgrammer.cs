@@ -42,7 +42,7 @@ namespace Board.AD9213
 
                 // The wait cursor is shown only while the load transaction runs and is disposed
                 // even if it throws.
-                using (var wc = new WaitCursor())
+                using (new WaitCursor())
                 {
                     TransactionManager.ExecuteTransaction(handler);
                 }

@@ -42,12 +42,12 @@ namespace Board.AD9213.Sequences
                 board.TryExecuteHandler(StandardHandlerId.Application, out appReady);
 
                 // Ping the status handler to check if the board is in unconditional error state
-                bool hardwareError;
-                // The Status flag must come back true to pass, so true here means no error.
-                board.TryExecuteHandler(StandardHandlerId.Status, out hardwareError);
+                bool statusOk;
+                // The Status flag must come back true to pass: true means no hardware error.
+                board.TryExecuteHandler(StandardHandlerId.Status, out statusOk);
 
                 // Check that the board is in a known good state
-                if (!appReady || !hardwareError)
+                if (!appReady || !statusOk)
                 {
                     // Either flag false means the hardware state is treated as unknown.
                     throw new Exception<AssertExceptionArgs<HardwareState>>(unknownState);

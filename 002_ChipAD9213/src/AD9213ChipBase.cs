@@ -35,7 +35,7 @@ namespace Chip.AD9213
 
         private IDeviceParameter<byte> chipAppMode;
         private IDeviceParameter<int> lowLaneRate;
-        private IDeviceParameter<byte> dDcDecimationRatio;
+        private IDeviceParameter<byte> ddcDecimationRatio;
         private IDeviceParameter<bool> c2rEnable;
         #endregion
 
@@ -74,9 +74,9 @@ namespace Chip.AD9213
         {
             chipAppMode = (IDeviceParameter<byte>)Parameters["CHIP_DP_APP_MODE"];
             chipDecimationRatio = (IDeviceParameter<byte>)Parameters["CHIP_DEC_RATIO"];
-            dDcDecimationRatio = (IDeviceParameter<byte>)Parameters["DDC0_DEC_SEL"];
+            ddcDecimationRatio = (IDeviceParameter<byte>)Parameters["DDC0_DEC_SEL"];
 
-            InternalParameters.Add(new VirtualParameter<decimal>("Sampling requency", "samplingFrequency", (decimal)10e9));
+            InternalParameters.Add(new VirtualParameter<decimal>("Sampling requency", "samplingFrequency", 10e9M));
             c2rEnable = (IDeviceParameter<bool>)Parameters["DDC0_C2R_EN"];
             // jtx_low_line_rate is optional. lowLaneRate is only assigned when it is found and is
             // an int parameter.
@@ -126,11 +126,8 @@ namespace Chip.AD9213
             {
                 pllStatusRegister =
                     MemoryMap.RegisterMaps.SelectMany(rm => rm.Registers).First(r => r.Address == 0x501);
-                var postVCODivierParameter = new VirtualParameter<uint>("PostVCODivider", "PostVCODivider", 0);
-                var jtx_low_line_rate =   Parameters["jtx_low_line_rate"] ;
-                InternalParameters.Add(postVCODivierParameter);
-
-
+                var postVCODividerParameter = new VirtualParameter<uint>("PostVCODivider", "PostVCODivider", 0);
+                InternalParameters.Add(postVCODividerParameter);
             }
             else
             {
@@ -191,8 +188,7 @@ namespace Chip.AD9213
                 fsParameter,
                 new ActionConverter((source, target) =>
                 {
-                    var fs2 = source.GetFirst<decimal>();
-                    target.SetFirst(fs2 / 2.0M);
+                    target.SetFirst(source.GetFirst<decimal>() / 2.0M);
                 }));
 
             InternalParameterBindings.CreateBinding(
@@ -200,8 +196,7 @@ namespace Chip.AD9213
                 fsParameter,
                 new ActionConverter((source, target) =>
                 {
-                    var fs4 = source.GetFirst<decimal>();
-                    target.SetFirst(fs4 / 4.0M);
+                    target.SetFirst(source.GetFirst<decimal>() / 4.0M);
                 }));
 
             InternalParameterBindings.CreateBinding(
@@ -209,8 +204,7 @@ namespace Chip.AD9213
                 fsParameter,
                 new ActionConverter((source, target) =>
                 {
-                    var fs8 = source.GetFirst<decimal>();
-                    target.SetFirst(fs8 / 8.0M);
+                    target.SetFirst(source.GetFirst<decimal>() / 8.0M);
                 }));
 
         }
@@ -346,9 +340,9 @@ namespace Chip.AD9213
 
         private void createNCOIFModeParameterBinding()
         {
-            var nco_if_mode = new VirtualEnumerationValidator<int>(new[] { new EnumerationElement<int>("Variable IF Mode", 0), new EnumerationElement<int>("0 Hz IF Mode", 1),
+            var ncoIFModeValidator = new VirtualEnumerationValidator<int>(new[] { new EnumerationElement<int>("Variable IF Mode", 0), new EnumerationElement<int>("0 Hz IF Mode", 1),
                                                                new EnumerationElement<int>("Fs/4 IF Mode", 2), new EnumerationElement<int>("Test Mode", 3) });
-            var ncoIFMode = new VirtualParameter<int>("NCO IF Mode", "nco_if_mode", (int)0, nco_if_mode) as IDeviceParameter<int>;
+            var ncoIFMode = new VirtualParameter<int>("NCO IF Mode", "nco_if_mode", 0, ncoIFModeValidator);
 
             InternalParameters.Add(ncoIFMode);
             var deviceNCOIFMode = Parameters["DDC0_IF_MODE"] as IDeviceParameter<byte>;
@@ -403,7 +397,7 @@ namespace Chip.AD9213
                                 new EnumerationElement<byte>("Decimate by 96", 14),
                             });
 
-            var chipDecimationRatioParameterVirtual = new VirtualParameter<byte>("Chip Decimation Ratio", "c_dec_ratio", (byte)0, chipDecimationRatioValidator, Widgets.Radio);
+            var chipDecimationRatioParameterVirtual = new VirtualParameter<byte>("Chip Decimation Ratio", "c_dec_ratio", 0, chipDecimationRatioValidator, Widgets.Radio);
             InternalParameters.Add(chipDecimationRatioParameterVirtual);
             InternalParameterBindings.CreateBinding(chipDecimationRatioParameterVirtual, chipDecimationRatio,
                 new ActionConverter((provider, consumer) =>
@@ -452,19 +446,19 @@ namespace Chip.AD9213
                                 new EnumerationElement<byte>("Decimate by 96", 12),
                             });
 
-            var ddcDecimationRatioParameterVirtual = new VirtualParameter<byte>("DDC Decimation Ratio", "ddc_dec_ratio", (byte)0, ddcDecimationRatioValidator, Widgets.Radio);
+            var ddcDecimationRatioParameterVirtual = new VirtualParameter<byte>("DDC Decimation Ratio", "ddc_dec_ratio", 0, ddcDecimationRatioValidator, Widgets.Radio);
             InternalParameters.Add(ddcDecimationRatioParameterVirtual);
 
-            InternalParameterBindings.CreateBinding(ddcDecimationRatioParameterVirtual, dDcDecimationRatio,
+            InternalParameterBindings.CreateBinding(ddcDecimationRatioParameterVirtual, ddcDecimationRatio,
                 new ActionConverter((provider, consumer) =>
                 {
-                    var chipDecimationRatioRegister = provider.GetFirst<byte>();
-                    consumer.SetFirst(chipDecimationRatioRegister);
+                    var ddcDecimationRatioRegister = provider.GetFirst<byte>();
+                    consumer.SetFirst(ddcDecimationRatioRegister);
                 },
                 (provider, consumer) =>
                 {
-                    var chipDecimationRatioParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(chipDecimationRatioParameter);
+                    var ddcDecimationRatioParameter = provider.GetFirst<byte>();
+                    consumer.SetFirst(ddcDecimationRatioParameter);
                 }));
         }
 
@@ -502,29 +496,29 @@ namespace Chip.AD9213
 
             // App mode 0 is full bandwidth and 1 is DDC on. This also drives the full-bandwidth,
             // I-only and power-down views bound to the same register.
-            var outputWidthOfTheSampleValidator = new VirtualEnumerationValidator<byte>(new[]
+            var chipAppModeValidator = new VirtualEnumerationValidator<byte>(new[]
             {
                                 new EnumerationElement<byte>("Full bandwidth mode (High performance mode)", 0),
                                 new EnumerationElement<byte>("DDC on", 1),
             });
 
-            var outputWidthOfTheSample = new VirtualParameter<byte>("chip_app_mode", "chip_app_mode", 0, outputWidthOfTheSampleValidator, Widgets.Radio);
-            InternalParameters.Add(outputWidthOfTheSample);
-            InternalParameterBindings.CreateBinding(chipAppMode, outputWidthOfTheSample, new ActionConverter(
+            var chipAppModeParameterVirtual = new VirtualParameter<byte>("chip_app_mode", "chip_app_mode", 0, chipAppModeValidator, Widgets.Radio);
+            InternalParameters.Add(chipAppModeParameterVirtual);
+            InternalParameterBindings.CreateBinding(chipAppMode, chipAppModeParameterVirtual, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var outputSample = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSample);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
                 {
-                    var outputSampleParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSampleParameter);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 }));
 
             // The register stores the lane count minus one: L = 4 is written as 3 and L = 16 as
             // 15. The default 0x0F selects 16 lanes.
-            var lemcCfgValidator = new VirtualEnumerationValidator<byte>(new[]
+            var laneCountValidator = new VirtualEnumerationValidator<byte>(new[]
             {
                                 new EnumerationElement<byte>("L = 1", 0),
                                 new EnumerationElement<byte>("L = 2", 1),
@@ -534,15 +528,15 @@ namespace Chip.AD9213
                                 new EnumerationElement<byte>("L = 12", 11),
                                 new EnumerationElement<byte>("L = 16", 15),
                             });
-            var lemcCfg = new VirtualParameter<byte>("jesd_l_cfg", "jesd_l_cfg", 0x0F, lemcCfgValidator, Widgets.Radio);
-            InternalParameters.Add(lemcCfg);
+            var laneCount = new VirtualParameter<byte>("jesd_l_cfg", "jesd_l_cfg", 0x0F, laneCountValidator, Widgets.Radio);
+            InternalParameters.Add(laneCount);
 
 
-            var lemcCfgParameter = Parameters["jtx_l_cfg"];
-            InternalParameterBindings.CreateBinding(lemcCfgParameter, lemcCfg, new ActionConverter(
+            var laneCountParameter = Parameters["jtx_l_cfg"];
+            InternalParameterBindings.CreateBinding(laneCountParameter, laneCount, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var  value = provider.GetFirst<byte>();
+                    var value = provider.GetFirst<byte>();
                     consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
@@ -567,19 +561,19 @@ namespace Chip.AD9213
             InternalParameterBindings.CreateBinding(chipLink1Mode, link1Mode, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var outputSample = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSample);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
                 {
-                    var outputSampleParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSampleParameter);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 }));
 
 
             //------------------------------------------------------------------------------------------
 
-            var frameAlignmentCharacterFrameValidator = new VirtualEnumerationValidator<byte>(new[]
+            var octetsPerFrameValidator = new VirtualEnumerationValidator<byte>(new[]
             {
                                 new EnumerationElement<byte>("F = 1", 0),
                                 new EnumerationElement<byte>("F = 2", 1),
@@ -587,21 +581,21 @@ namespace Chip.AD9213
                             
                             });
 
-            var frameAlignmentCharacterFrame = new VirtualParameter<byte>("jesd_f_cfg", "jesd_f_cfg", 1, frameAlignmentCharacterFrameValidator, Widgets.Radio);
-            InternalParameters.Add(frameAlignmentCharacterFrame);
+            var octetsPerFrame = new VirtualParameter<byte>("jesd_f_cfg", "jesd_f_cfg", 1, octetsPerFrameValidator, Widgets.Radio);
+            InternalParameters.Add(octetsPerFrame);
 
 
-            var frameAlignmentCharacterFrameParameter = Parameters["jtx_f_cfg"];
-            InternalParameterBindings.CreateBinding(frameAlignmentCharacterFrameParameter, frameAlignmentCharacterFrame, new ActionConverter(
+            var octetsPerFrameParameter = Parameters["jtx_f_cfg"];
+            InternalParameterBindings.CreateBinding(octetsPerFrameParameter, octetsPerFrame, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var outputSample = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSample);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
                 {
-                    var outputSampleParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSampleParameter);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 }));
 
 
@@ -621,18 +615,18 @@ namespace Chip.AD9213
             InternalParameterBindings.CreateBinding(totalBitsPerSampleParameter, totalBitsPerSample, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var outputSample = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSample);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
                 {
-                    var outputSampleParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSampleParameter);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 }));
 
             //------------------------------------------------------------------------------------------
 
-            var chipBitTransferLinkValidator = new VirtualEnumerationValidator<byte>(new[]
+            var converterResolutionValidator = new VirtualEnumerationValidator<byte>(new[]
             {
                                 new EnumerationElement<byte>("N = 7", 6),
                                 new EnumerationElement<byte>("N = 8", 7),
@@ -646,20 +640,20 @@ namespace Chip.AD9213
                                 new EnumerationElement<byte>("N = 16", 15),
                             });
 
-            var chipBitTransferLink = new VirtualParameter<byte>("jesd_n_cfg", "jesd_n_cfg", 15, chipBitTransferLinkValidator, Widgets.Radio);
-            InternalParameters.Add(chipBitTransferLink);
+            var converterResolution = new VirtualParameter<byte>("jesd_n_cfg", "jesd_n_cfg", 15, converterResolutionValidator, Widgets.Radio);
+            InternalParameters.Add(converterResolution);
 
-            var chipBitTransferLinkParameter = Parameters["jtx_n_cfg"];
-            InternalParameterBindings.CreateBinding(chipBitTransferLinkParameter, chipBitTransferLink, new ActionConverter(
+            var converterResolutionParameter = Parameters["jtx_n_cfg"];
+            InternalParameterBindings.CreateBinding(converterResolutionParameter, converterResolution, new ActionConverter(
                 (provider, consumer) =>
                 {
-                    var outputSample = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSample);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 },
                 (provider, consumer) =>
                 {
-                    var outputSampleParameter = provider.GetFirst<byte>();
-                    consumer.SetFirst(outputSampleParameter);
+                    var value = provider.GetFirst<byte>();
+                    consumer.SetFirst(value);
                 }));
         }
         #endregion

@@ -223,7 +223,7 @@ namespace Chip.AD9213
             MultiChannelDemuxerBase demuxer = new StandardMultiChannelDemuxer(this);
             // The demuxer and controller are created last, after the channels and all bindings
             // exist.
-            IDataCaptureController controller = new Chip.GenericFpga.HadFpgaSupport.HadDataCaptureController(this, demuxer);
+            IDataCaptureController controller = new HadDataCaptureController(this, demuxer);
             this.InitializeCaptureController(controller);
         }
 
@@ -270,7 +270,6 @@ namespace Chip.AD9213
             metaInformation["MinLowerInterModFreqMHz"] = minLowerInterModFreqMHz.Data;
             metaInformation["MaxInterModLevel"] = maxInterModLevel.Data;
             
-            metaInformation["MinInterModPower"] = minInterModPower.Data;        
             metaInformation["MinInterModPower"] = minInterModPower.Data;
             metaInformation["MinInterModPercent"] = minInterModPercent.Data;
             metaInformation["MaxInterModPercent"] = maxInterModPercent.Data;
@@ -300,8 +299,8 @@ namespace Chip.AD9213
             maxLowerInterModFreqMHz = InternalParameters.Add(new VirtualParameter<decimal>("maxLowerInterModFreqMHz", "maxLowerInterModFreqMHz", decimal.Zero, validatorDecimal));
             // This is an int with default 11, unlike the decimal settings around it.
             maxInterModLevel = InternalParameters.Add(new VirtualParameter<int>("maxInterModLevel", "maxInterModLevel", 11));
-            var validatorPercentDecimal = new VirtualRangeValidator<decimal>(decimal.MinValue, decimal.MaxValue, decimal.Zero, Prefixes.None, Units.Decibel);
-            minInterModPower = InternalParameters.Add(new VirtualParameter<decimal>("minInterModPower", "minInterModPower", decimal.Zero, validatorPercentDecimal));
+            var validatorDecibelDecimal = new VirtualRangeValidator<decimal>(decimal.MinValue, decimal.MaxValue, decimal.Zero, Prefixes.None, Units.Decibel);
+            minInterModPower = InternalParameters.Add(new VirtualParameter<decimal>("minInterModPower", "minInterModPower", decimal.Zero, validatorDecibelDecimal));
             minInterModPercent = InternalParameters.Add(new VirtualParameter<decimal>("minInterModPercent", "minInterModPercent", decimal.Zero));
             maxInterModPercent = InternalParameters.Add(new VirtualParameter<decimal>("maxInterModPercent", "maxInterModPercent", decimal.Zero));
             usePercent = InternalParameters.Add(new VirtualParameter<bool>("usePercent", "usePercent", false, Widgets.CheckBox));
@@ -336,7 +335,7 @@ namespace Chip.AD9213
                 InternalParameterBindings.CreateBinding(samplefreqParam, Parameters[VirtualParameterPrefix + "Fout"], new DecimalToDecimalConverter());
             }
             IDeviceParameter iscomplexParam;
-            var ddc0C2REnable = Parameters.First(p => p.UniqueId == "CHIP_I_ONLY") as IDeviceParameter<bool>;
+            var chipIOnly = Parameters.First(p => p.UniqueId == "CHIP_I_ONLY") as IDeviceParameter<bool>;
             if (GlobalCaptureSettings.TryGetParameter("iscomplex", out iscomplexParam))
             {
                 // iscomplex drives two registers at once. CHIP_I_ONLY takes the iscomplex value,
@@ -345,7 +344,7 @@ namespace Chip.AD9213
                 InternalParameterBindings.CreateBinding(new IDeviceParameter[]
                     {
                         iscomplexParam,
-                        ddc0C2REnable
+                        chipIOnly
                     }, Parameters["DDC0_C2R_EN"], new ActionConverter((provider, consumer) =>
                     {
                         var isIQ = provider.GetFirst<bool>();
@@ -399,7 +398,7 @@ namespace Chip.AD9213
                 consumer.SetFirst(provider.GetFirst<byte>());
             }, null));
             //  LaneLineRate
-            InternalParameterBindings.CreateBinding(standardJesd204BParameters["lanelinerate"], Parameters["virtual-parameter-LaneLineRate"], new ActionConverter((IDeviceParameterDataProvider provider, IDeviceParameterDataConsumer consumer) =>
+            InternalParameterBindings.CreateBinding(standardJesd204BParameters["lanelinerate"], Parameters[VirtualParameterPrefix + "LaneLineRate"], new ActionConverter((IDeviceParameterDataProvider provider, IDeviceParameterDataConsumer consumer) =>
             {
                 consumer.SetFirst(provider.GetFirst<decimal>());
             }, null));
@@ -419,14 +418,14 @@ namespace Chip.AD9213
                 var value = provider.GetFirst<byte>();
 
                 consumer.SetFirst(value + 1);
-                    GlobalCaptureSettings.BitOffset = (15 - value);
-                    }, (provider, consumer) =>
+                GlobalCaptureSettings.BitOffset = (15 - value);
+            }, (provider, consumer) =>
             {
                 var value = provider.GetFirst<int>();
 
-                    consumer.SetFirst((byte)(value - 1));
-                    GlobalCaptureSettings.BitOffset = (16 - value);
-                    }));
+                consumer.SetFirst((byte)(value - 1));
+                GlobalCaptureSettings.BitOffset = (16 - value);
+            }));
         }
 
         private void BindParameters<T>(IDeviceParameter parameterThis, IDeviceParameter parameterOther, IDevice other) where T : IEquatable<T>

@@ -113,8 +113,8 @@ namespace Chip.AD9213.FPGA
 					               * provider.GetData<int>(VirtualParameterPrefix + "bytespersample"));
 					// Rounds up to whole 65536-byte SDRAM words; for example 100000 bytes gives 1
 					// remainder 34464, so 2 words.
-					var remainder = BigInteger.DivRem(bytes, 65536, out var remainderResult);
-					var numSdramWords = remainderResult > 0 ? remainder + 1 : remainder;
+					var quotient = BigInteger.DivRem(bytes, 65536, out var remainder);
+					var numSdramWords = remainder > 0 ? quotient + 1 : quotient;
 					consumer.SetFirst(numSdramWords * iq);
 				}));
 		}

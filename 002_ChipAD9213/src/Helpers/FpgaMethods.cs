@@ -18,10 +18,10 @@ namespace Chip.AD9213.Helpers
 			var eval = device.FirstParentOfType<AnalogDevices.Csa.Evaluation.EvalSubsystem>();
 			if (eval == null)
 				return;
-			var fullBoard = eval.Children.OfType<ControllerBoardBase>().FirstOrDefault();
-			if (fullBoard == null)
+			var controllerBoard = eval.Children.OfType<ControllerBoardBase>().FirstOrDefault();
+			if (controllerBoard == null)
 				return;
-			var fpgaChip = fullBoard.Children.OfType<ChipBase>().FirstOrDefault(f => f != device);
+			var fpgaChip = controllerBoard.Children.OfType<ChipBase>().FirstOrDefault(f => f != device);
 			if (fpgaChip == null)
 				return;
 			fpgaChip.Sequences.TryGetSequence(sequenceId, out var seq);

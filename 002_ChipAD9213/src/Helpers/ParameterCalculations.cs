@@ -24,24 +24,24 @@ namespace Chip.AD9213.Helpers
 		public static decimal CalculateLineRate(int m, int lanes, int nprime, decimal fout)
 		{
 			// Example: m 2, N' 16, fout 1000 over 4 lanes gives 2*16*1.25*1000/4 = 10000.
-			return (decimal) (m * nprime) * 1.25M * fout / lanes;
+			return m * nprime * 1.25M * fout / lanes;
 		}
 
 		public static int DdcDecimationRatio(int decParm, int c2rParm)
 		{
 			var coefficient = 0;
-			var coefficentMultiplier = 1;
+			var coefficientMultiplier = 1;
 			if (new[] {0, 1, 2, 3, 4, 5, 6}.Contains(decParm))
 				coefficient = decParm == 3 ? 0 : decParm + 1;
 			else if (new[] {8, 10, 11, 12}.Contains(decParm))
 			{
 				coefficient = decParm - 4;
-				coefficentMultiplier = 3;
+				coefficientMultiplier = 3;
 			}
 
 			// A c2r value of 0 doubles the ratio; for example dec 1 with c2r 0 gives 2^(2+1) = 8.
 			var exponent = coefficient + (c2rParm == 0 ? 1 : 0);
-			return (int) (coefficentMultiplier * Math.Pow(2, exponent));
+			return (int) (coefficientMultiplier * Math.Pow(2, exponent));
 		}
 
 		public static int GetChipDecimationRatio(int numddcs, List<int[]> decAndC2rs)

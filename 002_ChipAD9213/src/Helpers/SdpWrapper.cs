@@ -45,19 +45,19 @@ namespace Chip.AD9213.Helpers
 			if (fpga != null)
 				return;
 			IEvalConnector connector = null;
-			var controller1 = chip.Parent.ResolveController(null, ref connector);
-			ctrl = controller1;
-			((IResourceLocker) controller1).Lock(1000);
+			var controller = chip.Parent.ResolveController(null, ref connector);
+			ctrl = controller;
+			((IResourceLocker) controller).Lock(1000);
 			try
 			{
 				// The controller stays locked only while the interface is looked up.
-				if (!controller1.TryGetInterface(out IFpga result))
+				if (!controller.TryGetInterface(out IFpga result))
 					throw new InvalidOperationException("Could not retrieve an IFpga interface!");
 				fpga = result;
 			}
 			finally
 			{
-				((IResourceLocker) controller1).Unlock();
+				((IResourceLocker) controller).Unlock();
 			}
 		}
 
@@ -71,8 +71,8 @@ namespace Chip.AD9213.Helpers
 			do
 			{
 				timer.Start();
-				var start = BitConverter.GetBytes((int) ReadFromSpiMap(0x203));
-				if (start.Length == 0 || start[0] != 0)
+				var status = BitConverter.GetBytes((int) ReadFromSpiMap(0x203));
+				if (status.Length == 0 || status[0] != 0)
 					continue;
 				timer.Reset();
 				return true;

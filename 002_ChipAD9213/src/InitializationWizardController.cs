@@ -141,7 +141,7 @@ namespace Chip.AD9213
         /// Set when calculateDdcDecimationRatio forces DDC0_C2R_EN on. The next free choice then
         /// clears C2R once, so the forced value does not carry over.
         /// </summary>
-        private bool flag;
+        private bool c2rForced;
 
         /// <summary>
         /// Stops a nested recalculation while a calculation is already running.
@@ -205,7 +205,7 @@ namespace Chip.AD9213
                 };
             }
             // Deferred writes reach the device here, in list order.
-            parameters.ToList().ForEach(p => p.CommitDeferredWrite());
+            parameters.ForEach(p => p.CommitDeferredWrite());
             if (chipName == "AD9213")
             {
                 // The divider is taken from the lane rate committed just above. A lane rate
@@ -219,12 +219,12 @@ namespace Chip.AD9213
             ChipBase linkedChip = null;
             if (subSystem != null)
             {
-                var virtualBoard = subSystem.Children.OfType<ControllerBoardBase>().FirstOrDefault();
+                var controllerBoard = subSystem.Children.OfType<ControllerBoardBase>().FirstOrDefault();
 
-                if (virtualBoard != null)
+                if (controllerBoard != null)
                 {
                     linkedChip =
-                        virtualBoard.Children.OfType<ChipBase>()
+                        controllerBoard.Children.OfType<ChipBase>()
                             .FirstOrDefault(f => f != device);
                 }
             }
@@ -253,7 +253,7 @@ namespace Chip.AD9213
             messageProvider = wizard.Validation;
             chip = wizard.Device as AD9213ChipBase;
             chipName = chip.Name;
-            flag = false;
+            c2rForced = false;
 
             wizardParameters = wizard.Steps.SelectMany(s => s.Parameters).ToList();
 
@@ -385,8 +385,8 @@ namespace Chip.AD9213
             int M = jtxMparameter.ParameterValue + 1;
             int L = jtxLparameter.ParameterValue + 1;
             int Np = jtxNprimeParameter.ParameterValue + 1;
-            decimal Fin = foutParameter.ParameterValue;
-            decimal LaneRate = ParameterCalculations.CalculateLineRate(M, L, Np, Fin);
+            decimal Fout = foutParameter.ParameterValue;
+            decimal LaneRate = ParameterCalculations.CalculateLineRate(M, L, Np, Fout);
 
             laneLineRateParameter.ParameterValue = LaneRate;
             // The reference clock is the lane rate divided by 20. For example, 12.5 Gbps gives 625
@@ -453,34 +453,34 @@ namespace Chip.AD9213
 
             // Each band is open below and closed above, so a rate exactly at a boundary takes the
             // lower band's code.
-            if ((laneLineRate) > vcoBase && (laneLineRate) <= 16000000000)
-        {
-            vcoDiv = 3;
-        }
-            else if ((laneLineRate) > vcoBase / 2 && (laneLineRate) <= vcoBase)
-        {
-            vcoDiv = 0;
-        }
-            else if ((laneLineRate) > vcoBase / 4 && (laneLineRate) <= vcoBase / 2)
-        {
-            vcoDiv = 1;
-        }
-            else if ((laneLineRate) > vcoBase / 8 && (laneLineRate) <= vcoBase / 4)
-        {
-            vcoDiv = 5;
-        }
-            else if ((laneLineRate) > vcoBase / 16 && (laneLineRate) <= vcoBase / 8)
-        {
-            vcoDiv = 9;
-        }
-            else if ((laneLineRate) > vcoBase / 32 && (laneLineRate) <= vcoBase / 16)
-        {
-            vcoDiv = 13;
-        }
-        else
-        {
-            throw new ArgumentOutOfRangeException("Invalid lane line rate.");
-        }
+            if (laneLineRate > vcoBase && laneLineRate <= 16000000000)
+            {
+                vcoDiv = 3;
+            }
+            else if (laneLineRate > vcoBase / 2 && laneLineRate <= vcoBase)
+            {
+                vcoDiv = 0;
+            }
+            else if (laneLineRate > vcoBase / 4 && laneLineRate <= vcoBase / 2)
+            {
+                vcoDiv = 1;
+            }
+            else if (laneLineRate > vcoBase / 8 && laneLineRate <= vcoBase / 4)
+            {
+                vcoDiv = 5;
+            }
+            else if (laneLineRate > vcoBase / 16 && laneLineRate <= vcoBase / 8)
+            {
+                vcoDiv = 9;
+            }
+            else if (laneLineRate > vcoBase / 32 && laneLineRate <= vcoBase / 16)
+            {
+                vcoDiv = 13;
+            }
+            else
+            {
+                throw new ArgumentOutOfRangeException("Invalid lane line rate.");
+            }
 
             return vcoDiv;
         }
@@ -492,15 +492,13 @@ namespace Chip.AD9213
         {
             if (chipAppModeParameter.ParameterValue == 1)
             {
-                var ddcDecB = wizardParameters.FirstOrDefault(p => p.Id == "ddc_dec_ratio").ParameterViewModel as DeviceParameterViewModel<byte>;
-                var ddc = wizardParameters.FirstOrDefault(p => p.Id == "DDC0_C2R_EN").ParameterViewModel as DeviceParameterViewModel<bool>;
-                if (ddcDecB.ParameterValue < 7)
+                if (ddcDecimationParameter.ParameterValue < 7)
                 {
-                    chipDecimationParameter.ParameterValue = ddc.ParameterValue ?  ddcDecB.ParameterValue : (byte) (ddcDecB.ParameterValue + 1);
+                    chipDecimationParameter.ParameterValue = c2rEnParameter.ParameterValue ?  ddcDecimationParameter.ParameterValue : (byte) (ddcDecimationParameter.ParameterValue + 1);
                 }
                 else
                 {
-                    chipDecimationParameter.ParameterValue = ddc.ParameterValue ?  (byte) (ddcDecB.ParameterValue + 1) : (byte) (ddcDecB.ParameterValue + 2);
+                    chipDecimationParameter.ParameterValue = c2rEnParameter.ParameterValue ?  (byte) (ddcDecimationParameter.ParameterValue + 1) : (byte) (ddcDecimationParameter.ParameterValue + 2);
                 }
             }
             else
@@ -511,45 +509,43 @@ namespace Chip.AD9213
 
         private void calculateDdcDecimationRatio()
         {
-            var ddcDecB = wizardParameters.FirstOrDefault(p => p.Id == "c_dec_ratio").ParameterViewModel as DeviceParameterViewModel<byte>;
-            var ddc = wizardParameters.FirstOrDefault(p => p.Id == "DDC0_C2R_EN").ParameterViewModel as DeviceParameterViewModel<bool>;
             if (chipAppModeParameter.ParameterValue == 1)
             {
                 // Chip codes 0 and 9 force C2R on and lock it, and codes 7 and 14 force it off and
                 // lock it. The DDC code is then shifted by a fixed offset, for example code 9
                 // gives 8 and code 14 gives 12.
-                if (ddcDecB.ParameterValue == 0 || ddcDecB.ParameterValue == 9)
+                if (chipDecimationParameter.ParameterValue == 0 || chipDecimationParameter.ParameterValue == 9)
                 {
-                    ddc.ParameterValue = true;
-                    ddc.ParameterIsEnabled = false;
-                    flag = true;
-                    ddcDecimationParameter.ParameterValue= ddcDecB.ParameterValue == 0 ? ddcDecB.ParameterValue : (byte)(ddcDecB.ParameterValue - 1);
+                    c2rEnParameter.ParameterValue = true;
+                    c2rEnParameter.ParameterIsEnabled = false;
+                    c2rForced = true;
+                    ddcDecimationParameter.ParameterValue= chipDecimationParameter.ParameterValue == 0 ? chipDecimationParameter.ParameterValue : (byte)(chipDecimationParameter.ParameterValue - 1);
                 }
-                else if (ddcDecB.ParameterValue == 7  || ddcDecB.ParameterValue == 14)
+                else if (chipDecimationParameter.ParameterValue == 7  || chipDecimationParameter.ParameterValue == 14)
                 {
-                    ddc.ParameterValue = false;
-                    ddc.ParameterIsEnabled = false;
-                    ddcDecimationParameter.ParameterValue= ddcDecB.ParameterValue == 7 ? (byte)(ddcDecB.ParameterValue-1) :  (byte)(ddcDecB.ParameterValue - 2);
+                    c2rEnParameter.ParameterValue = false;
+                    c2rEnParameter.ParameterIsEnabled = false;
+                    ddcDecimationParameter.ParameterValue= chipDecimationParameter.ParameterValue == 7 ? (byte)(chipDecimationParameter.ParameterValue-1) :  (byte)(chipDecimationParameter.ParameterValue - 2);
                 }
                 else
                 {
                     // Leaving a code that forced C2R on resets C2R to off once and then unlocks it
                     // for the user.
-                    if (flag)
+                    if (c2rForced)
                     {
-                        ddc.ParameterValue = false;
-                        flag = false;
+                        c2rEnParameter.ParameterValue = false;
+                        c2rForced = false;
                     }
-                    ddc.ParameterIsEnabled = true;
+                    c2rEnParameter.ParameterIsEnabled = true;
                     // Below code 9 the DDC code is the chip code, minus one without C2R. From 9
                     // upward one more is subtracted.
-                    if (ddcDecB.ParameterValue < 9)
+                    if (chipDecimationParameter.ParameterValue < 9)
                     {
-                        ddcDecimationParameter.ParameterValue = ddc.ParameterValue ? ddcDecB.ParameterValue : (byte) (ddcDecB.ParameterValue - 1);
+                        ddcDecimationParameter.ParameterValue = c2rEnParameter.ParameterValue ? chipDecimationParameter.ParameterValue : (byte) (chipDecimationParameter.ParameterValue - 1);
                     }
                     else
                     {
-                        ddcDecimationParameter.ParameterValue = ddc.ParameterValue ? (byte) (ddcDecB.ParameterValue - 1) : (byte) (ddcDecB.ParameterValue - 2);
+                        ddcDecimationParameter.ParameterValue = c2rEnParameter.ParameterValue ? (byte) (chipDecimationParameter.ParameterValue - 1) : (byte) (chipDecimationParameter.ParameterValue - 2);
                     }
                 }
 
@@ -557,7 +553,7 @@ namespace Chip.AD9213
             else
             {
                 // Outside application mode 1, both decimation codes are reset to 0.
-                ddcDecB.ParameterValue = 0;
+                chipDecimationParameter.ParameterValue = 0;
                 ddcDecimationParameter.ParameterValue = 0;
             }
         }

@@ -64,9 +64,9 @@ namespace Chip.AD9213.Sequences
             ChipBase fpga = null;
             if (subsys != null)
             {
-                var b = (subsys.Children.OfType<ControllerBoardBase>().FirstOrDefault());
-                if (b != null)
-                    fpga = (b.Children.OfType<ChipBase>().FirstOrDefault(f => f != this.chip));
+                var controllerBoard = subsys.Children.OfType<ControllerBoardBase>().FirstOrDefault();
+                if (controllerBoard != null)
+                    fpga = controllerBoard.Children.OfType<ChipBase>().FirstOrDefault(f => f != this.chip);
             }
 
             DeviceSequenceTransaction refreshsequence;
@@ -97,12 +97,12 @@ namespace Chip.AD9213.Sequences
 
             // Only a value of exactly 1 counts as set; 0 and any other value, such as 2, become
             // false.
-            jesdClkErrParam.Data = jesdClkErr == 1 ? true : false;
-            jesdRecClkErrParam.Data = jesdRecClkErr == 1 ? true : false;
-            jesdResetErrParam.Data = jesdResetErr == 1 ? true : false;
-            jesdCgsErrParam.Data = jesdCgsErr == 1 ? true : false;
-            jesdIlasErrParam.Data = jesdIlasErr == 1 ? true : false;
-            fifoReadReadyParam.Data = fifoReadReady == 1 ? true : false;
+            jesdClkErrParam.Data = jesdClkErr == 1;
+            jesdRecClkErrParam.Data = jesdRecClkErr == 1;
+            jesdResetErrParam.Data = jesdResetErr == 1;
+            jesdCgsErrParam.Data = jesdCgsErr == 1;
+            jesdIlasErrParam.Data = jesdIlasErr == 1;
+            fifoReadReadyParam.Data = fifoReadReady == 1;
         }
 
 
@@ -130,9 +130,9 @@ namespace Chip.AD9213.Sequences
             ChipBase fpga = null;
             if (subsys != null)
             {
-                var b = (subsys.Children.OfType<ControllerBoardBase>().FirstOrDefault());
-                if (b != null)
-                    fpga = (b.Children.OfType<ChipBase>().FirstOrDefault(f => f != this.chip));
+                var controllerBoard = subsys.Children.OfType<ControllerBoardBase>().FirstOrDefault();
+                if (controllerBoard != null)
+                    fpga = controllerBoard.Children.OfType<ChipBase>().FirstOrDefault(f => f != this.chip);
                 if (fpga != null)
                 {
                     var nav = TransactionManager.TransactionBroker.Create<NavigateToPathTransaction>();

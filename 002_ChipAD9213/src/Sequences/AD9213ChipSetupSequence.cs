@@ -205,7 +205,7 @@ namespace Chip.AD9213.Sequences
             // The mirrored write updates bit 0 and its mirror, bit 7, in one byte, and the 100 ms
             // sleep gives the reset time to settle before the mode change.
             setBitField(main_regmap, 0, 0, 1, 1, IS_MIRRORED);
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
 
             /*Get chip out of SPI_ONLY uP mode*/
             setBitField(main_regmap, 0x26, 3, 1, 1);
@@ -255,17 +255,17 @@ namespace Chip.AD9213.Sequences
             Thread.Sleep(1000);
             // Bit 3 of register 0x0340 signals firmware start. Polling every 100 ms for up to 52
             // reads gives roughly a 5 s limit after the 1 s wait.
-            uint mTimeout = (uint)chip.readRegister(0x0340) >> 3 & 1;
-            int num = 0;
-            while (mTimeout != 1)
+            uint firmwareStarted = (uint)chip.readRegister(0x0340) >> 3 & 1;
+            int polls = 0;
+            while (firmwareStarted != 1)
             {
-                if (num > 50)
+                if (polls > 50)
                 {
                     throw new Exception("Can't start firmware!");
                 }
-                mTimeout = (uint)chip.readRegister(0x0340) >> 3 & 1;
+                firmwareStarted = (uint)chip.readRegister(0x0340) >> 3 & 1;
                 Thread.Sleep(100);
-                num++;
+                polls++;
             }
 
             // Sixteen bits at offset 0 cover a field wider than one byte, which this external
@@ -422,10 +422,10 @@ namespace Chip.AD9213.Sequences
             }
             else
             {
-                iReadMemVal = (uint)chip.readRegister((ushort)regaddr);
+                iReadMemVal = (uint)chip.readRegister(regaddr);
                 iCalcWriteMemVal = mirrored ? calNewMirroredRegData(offset, width, iReadMemVal, data, false) :
                                               calNewRegData(offset, width, iReadMemVal, data);
-                chip.writeRegister((ushort)regaddr, iCalcWriteMemVal);
+                chip.writeRegister(regaddr, iCalcWriteMemVal);
             }
         }
         /// <summary>
@@ -458,7 +458,7 @@ namespace Chip.AD9213.Sequences
         {
             // For an 8-bit mirrored register the field must fit within 3 bits, counted from the
             // offset modulo 4. Bits i and 7-i are written together.
-            int wid_temp = (int)(offset > 3 ? offset - 4 : offset);
+            int wid_temp = offset > 3 ? offset - 4 : offset;
             if (!reg32 && (wid_temp + width > 3))
                 throw new ArgumentOutOfRangeException("Can't set this bitfield in a mirrored register");
             var ba = reg32 ? new BitArray(32, true) : new BitArray(8, true);
@@ -531,7 +531,7 @@ namespace Chip.AD9213.Sequences
 
             writer.Context = chip; //NOSONAR 
             writer.Address = address; //NOSONAR
-            writer.Data = (BigInteger)data; //NOSONAR
+            writer.Data = data; //NOSONAR
             TransactionManager.ExecuteTransaction(writer); //NOSONAR
             writer.TryThrow(); //NOSONAR
         }
@@ -573,7 +573,7 @@ namespace Chip.AD9213.Sequences
             // First throws when no bitfield has this name.
             var bitField = chip.MemoryMap.BitFields.First(b => b.Name == bfName);
             bfWriter.BitfieldToWrite = bitField; //NOSONAR
-            bfWriter.Data = (BigInteger)data; //NOSONAR
+            bfWriter.Data = data; //NOSONAR
             TransactionManager.ExecuteTransaction(bfWriter); //NOSONAR
             bfWriter.TryThrow(); //NOSONAR
         }
